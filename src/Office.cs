@@ -130,7 +130,7 @@ internal static partial class Office {
           dynamic obj;
           try { obj = ou.Shapes.AddChart(2, portee); }
           catch { obj = ou.ChartObjects().Add(50, 50, 420, 240); }
-          obj.Chart.ChartType = CT(genre);
+          obj.Chart.ChartType = TypeGraphique(genre);
           dynamic src = ou.Range(portee);
           obj.Chart.SetSourceData(src);
           if (titre.Length > 0) { obj.Chart.HasTitle = true; obj.Chart.ChartTitle.Text = titre; }
@@ -145,13 +145,13 @@ internal static partial class Office {
           Legacy(excel, "AutomationSecurity", ms3());
           if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté pendant la création du TCD : aucune macro du classeur n'a été exécutée.");
           if (donnees.Contains("!") || donnees.Contains("[")) {
-            try { cache = classeur.PivotCaches().Create(1, donnees, (int)MissingValue); }
+            try { cache = classeur.PivotCaches().Create(1, donnees, Type.Missing); }
             catch { cache = classeur.PivotCaches().Create(1, donnees); }
           } else cache = classeur.PivotCaches().Create(1, donnees);
           tableau = cache.CreatePivotTable(ou.Range(cible), "myide_tcd");
           if (surLigne != null) foreach (dynamic n in surLigne.Split(',')) { champ = tableau.PivotFields(n.Trim()); if (champ != null) champ.Orientation = 1; }
           if (surColonne != null) foreach (dynamic n in surColonne.Split(',')) { champ = tableau.PivotFields(n.Trim()); if (champ != null) champ.Orientation = 2; }
-          if (surValeur != null) { champ = tableau.PivotFields(surValeur.Trim()); if (champ != null) { champ.Orientation = 4; if (fonction.Length > 0) champ.Function = F(fonction); } }
+          if (surValeur != null) { champ = tableau.PivotFields(surValeur.Trim()); if (champ != null) { champ.Orientation = 4; if (fonction.Length > 0) champ.Function = Fonction(fonction); } }
           resultat = new Dictionary<string, object> { { "classeur", Path.GetFileName(sortie) }, { "feuille", feuille }, { "cible", cible }, { "source", donnees }, { "ligne", ligne }, { "colonne", colonne }, { "valeur", valeur }, { "fonction", fonction } };
         }
         classeur.Save();
@@ -175,6 +175,29 @@ internal static partial class Office {
   }
 
   static Predicate<string> l;
+
+  // msoAutomationSecurityForceDisable : aucune macro du classeur ne s'exécute.
+  static int ms3() { return 3; }
+
+  // Vrai quand la propriété de l'objet d'automatisation ne tient pas la valeur attendue (barrière refusée).
+  static bool Legacy(object objet, string propriete, int attendu) {
+    object valeur = objet.GetType().InvokeMember(propriete, System.Reflection.BindingFlags.GetProperty, null, objet, null);
+    return Convert.ToInt32(valeur) != attendu;
+  }
+
+  // Vrai quand le serveur d'automatisation a disparu ou ne répond plus (Excel bloqué puis arrêté).
+  static bool IsTimeout(Exception ex) {
+    while (ex.InnerException != null) ex = ex.InnerException;
+    COMException com = ex as COMException;
+    if (com == null) return false;
+    uint code = (uint)com.ErrorCode;
+    return code == 0x80010108 || code == 0x800706BA || code == 0x800706BE; // RPC_E_DISCONNECTED, RPC_S_SERVER_UNAVAILABLE, RPC_S_CALL_FAILED
+  }
+
+  // Liste des champs donnée dans la requête, ou null quand elle est vide.
+  static string LigneOu(object excel, object feuille, string texte) {
+    return texte.Length > 0 ? texte : null;
+  }
 
   static void Arreter(int pid, int attenteMs) {
     if (pid <= 0) return;

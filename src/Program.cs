@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 /// </summary>
 static partial class Office
 {
-    sealed partial class ExecutionMacro
+    sealed partial class Execution
     {
  /// <summary>
 /// Exécute la macro demandée dans la copie de travail du classeur.
