@@ -137,7 +137,7 @@ internal static partial class Office {
           obj.Chart.HasAxis = true;
           resultat = new Dictionary<string, object> { { "classeur", Path.GetFileName(sortie) }, { "feuille", feuille }, { "portee", portee }, { "type", genre }, { "titre", titre }, { "graphiques", ou.Shapes.Count } };
         } else {
-          string feuille = Texte(a, "feuille"), cible = Texte(a, "cible"), donnees = Texte(a, "source"), ligne = TexteOu(a, "ligne", ""), colonne = TexteOu(a, "colonne", ""), valeur = TexteOu(a, "valeur", ""), fonction = TexteOu(a, "fonction", "");
+          string feuille = Texte(a, "feuille"), cible = Texte(a, "cible"), donnees = Texte(a, "donnees"), ligne = TexteOu(a, "ligne", ""), colonne = TexteOu(a, "colonne", ""), valeur = TexteOu(a, "valeur", ""), fonction = TexteOu(a, "fonction", "");
           dynamic ou = classeur.Worksheets[feuille];
           Legacy(excel, "AutomationSecurity", ms3());
           if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté pendant la création du TCD : aucune macro du classeur n'a été exécutée.");

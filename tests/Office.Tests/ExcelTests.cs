@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ClosedXML.Excel;
+using Xunit;
+
+namespace Office.Tests
+{
+    public class ExcelTests : IDisposable
+    {
+        readonly string dossier = Path.Combine(Path.GetTempPath(), "office-" + Guid.NewGuid().ToString("N"));
+        readonly string source;
+        readonly byte[] octetsSource;
+
+        public ExcelTests()
+        {
+            ExcelSimule.Programme.Enregistrer();
+            Directory.CreateDirectory(dossier);
+            source = Path.Combine(dossier, "ventes.xlsx");
+            using (var classeur = new XLWorkbook())
+            {
+                var ventes = classeur.AddWorksheet("Ventes");
+                ventes.Cell("A1").Value = "Region";
+                ventes.Cell("B1").Value = "Produit";
+                ventes.Cell("C1").Value = "Montant";
+                ventes.Cell("A2").Value = "Nord"; ventes.Cell("B2").Value = "Pomme"; ventes.Cell("C2").Value = 10;
+                ventes.Cell("A3").Value = "Sud"; ventes.Cell("B3").Value = "Poire"; ventes.Cell("C3").Value = 20;
+                ventes.Cell("C4").FormulaA1 = "SUM(C2:C3)";
+                classeur.AddWorksheet("Synthese").Cell("A1").FormulaA1 = "Ventes!C4*2";
+                classeur.SaveAs(source);
+            }
+            octetsSource = File.ReadAllBytes(source);
+        }
+
+        public void Dispose() { Directory.Delete(dossier, true); }
+
+        string Sortie(string nom) { return Path.Combine(dossier, nom); }
+
+        Dictionary<string, object> Resultat(object requete)
+        {
+            Dictionary<string, object> reponse;
+            int code = Appel.Lancer(requete, out reponse);
+            object erreur;
+            reponse.TryGetValue("error", out erreur);
+            Assert.Null(erreur);
+            Assert.Equal(0, code);
+            Assert.Equal(octetsSource, File.ReadAllBytes(source));
+            return (Dictionary<string, object>)reponse["result"];
+        }
+
+        [Fact]
+        public void RecalculerRevoitChaqueCelluleDeChaqueFeuilleOuCellesDemandees()
+        {
+            var r = Resultat(new { op = "excel_recalculer", source, sortie = Sortie("tout.xlsx") });
+            Assert.Equal(13, r["revues"]); // A1:C4 de Ventes et A1 de Synthese
+            Assert.True(File.Exists(Sortie("tout.xlsx")));
+
+            r = Resultat(new { op = "excel_recalculer", source, sortie = Sortie("deux.xlsx"), cellules = new[] { "Ventes!C4", "Synthese!A1" } });
+            Assert.Equal(2, r["revues"]);
+            Assert.True(File.Exists(Sortie("deux.xlsx")));
+        }
+
+        [Fact]
+        public void GraphiqueAjouteUnGraphiqueALaFeuille()
+        {
+            var r = Resultat(new { op = "excel_graphique", source, sortie = Sortie("graphique.xlsx"), feuille = "Ventes", portee = "A1:C3", type = "barres", titre = "Ventes" });
+            Assert.Equal("Ventes", r["feuille"]);
+            Assert.Equal("A1:C3", r["portee"]);
+            Assert.Equal("barres", r["type"]);
+            Assert.Equal("Ventes", r["titre"]);
+            Assert.Equal(1, r["graphiques"]);
+        }
+
+        [Fact]
+        public void TcdSurUnePlageDuClasseur()
+        {
+            var r = Resultat(new { op = "excel_tcd", source, sortie = Sortie("tcd.xlsx"), feuille = "Synthese", cible = "C3", donnees = "Ventes!A1:C3", ligne = "Region", colonne = "Produit", valeur = "Montant", fonction = "somme" });
+            Assert.Equal("Ventes!A1:C3", r["source"]);
+            Assert.Equal("Region", r["ligne"]);
+            Assert.Equal("Produit", r["colonne"]);
+            Assert.Equal("Montant", r["valeur"]);
+            Assert.True(File.Exists(Sortie("tcd.xlsx")));
+        }
+
+        [Fact]
+        public void ErreursSansToucherNiLaSourceNiUneCopieExistante()
+        {
+            Dictionary<string, object> reponse;
+            Assert.Equal(1, Appel.Lancer(new { op = "excel_recalculer", source = Sortie("absent.xlsx"), sortie = Sortie("a.xlsx") }, out reponse));
+            Assert.Equal("Classeur source introuvable", reponse["error"]);
+
+            File.WriteAllText(Sortie("existe.xlsx"), "déjà là");
+            Assert.Equal(1, Appel.Lancer(new { op = "excel_recalculer", source, sortie = Sortie("existe.xlsx") }, out reponse));
+            Assert.Equal("La copie de sortie existe déjà : rien n'est écrasé", reponse["error"]);
+            Assert.Equal("déjà là", File.ReadAllText(Sortie("existe.xlsx")));
+
+            Assert.Equal(1, Appel.Lancer(new { op = "excel_graphique", source, sortie = Sortie("b.xlsx"), feuille = "Inconnue", portee = "A1:C3", type = "lignes" }, out reponse));
+            Assert.False(File.Exists(Sortie("b.xlsx")));
+            Assert.Equal(octetsSource, File.ReadAllBytes(source));
+        }
+    }
+}
