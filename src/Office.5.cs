@@ -38,47 +38,14 @@ internal static partial class Office {
     object resultat = null;
     Exception erreur = null;
     int pid = 0;
-    Thread t2 = new Thread(delegate () {
-      dynamic excel = null, classeur = null;
-      try {
-        string nom = parties[parties.Length - 1];
-        string module = parties.Length == 2 ? parties[0] : nomModule;
-        Type type = Type.GetTypeFromProgID("Excel.Application") ?? throw new Exception("Excel est introuvable sur ce poste");
-        excel = Activator.CreateInstance(type);
-        try { ProcessusFenetre(new IntPtr((int)type.InvokeMember("Hwnd", BindingFlags.GetProperty, null, (object)excel, null)), out pid); } catch {}
-        excel.Visible = false; excel.DisplayAlerts = false; excel.AskToUpdateLinks = false;
-        excel.EnableEvents = false; excel.ScreenUpdating = false; excel.WindowState = -4140; // xlMinimized
-        classeur = excel.Workbooks.Open(travail, 0, false);
-        if (nomModule != null) classeur.VBProject.VBComponents.Add(1).Name = nomModule;
-        if (nomModule != null) {
-          dynamic bloc = classeur.VBProject.VBComponents.Item(nomModule).CodeModule;
-          int debut = Convert.ToInt32(bloc.CountOfLines) + 1;
-          bloc.AddFromString(codeModule);
-          if (Convert.ToInt32(bloc.ProcBodyLine(nom, 0)) < debut) throw new Exception("Le module ne déclare pas la macro « " + nom + " »");
-        }
-        dynamic cible = Procedure(classeur.VBProject, module, nom, arguments.Count);
-        classeur.VBProject.VBComponents.Add(1).Name = "myideLanceur";
-        classeur.VBProject.VBComponents.Item("myideLanceur").CodeModule.AddFromString(CodeLanceur(cible, arguments.Count));
-        object[] appel = new object[arguments.Count + 1];
-        appel[0] = "myideLanceur.MyideLancer";
-        arguments.CopyTo(appel, 1);
-        Array resultat0 = (Array)type.InvokeMember("Run", BindingFlags.InvokeMethod, null, (object)excel, appel);
-        if (Convert.ToInt32(resultat0.GetValue(0)) != 0) throw new Exception("Erreur VBA " + resultat0.GetValue(0) + " : " + resultat0.GetValue(1));
-        resultat = new Dictionary<string, object>();
-        ((Dictionary<string, object>)resultat)["renvoi"] = Valeur(resultat0.GetValue(3));
-        ((Dictionary<string, object>)resultat)["macro"] = cible["module"] + "." + cible["nom"];
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(saisie)));
-        classeur.SaveAs(saisie, 52);
-      } catch (Exception e) { erreur = e; }
-      finally {
-        if (classeur != null) try { classeur.Close(false); } catch {}
-        if (excel != null) try { excel.Quit(); } catch {}
-      }
-    });
+    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(saisie)));
+    Execution execution = new Execution { sortie = Path.GetFullPath(saisie), parties = parties, arguments = arguments, nomModule = nomModule, codeModule = codeModule, travail = travail };
+    Thread t2 = new Thread(execution.Executer);
     t2.IsBackground = true;
     t2.SetApartmentState(ApartmentState.STA);
     t2.Start();
     bool termine = t2.Join(TimeSpan.FromSeconds(delai));
+    pid = execution.pid; erreur = execution.erreur; resultat = execution.resultat;
     Arreter(pid, termine ? 15000 : 0);
     if (!termine) t2.Join(5000);
     Retirer(travail);

@@ -5,8 +5,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 
 namespace ExcelSimule
@@ -19,6 +21,9 @@ namespace ExcelSimule
 
         public bool Visible { get; set; }
         public bool DisplayAlerts { get; set; }
+        public bool ScreenUpdating { get; set; }
+        public bool EnableEvents { get; set; }
+        public bool AskToUpdateLinks { get; set; }
         public int AutomationSecurity { get; set; }
         public int Calculation { get; set; }
         public Classeurs Workbooks { get; private set; }
@@ -30,6 +35,25 @@ namespace ExcelSimule
 
         // Évalue la formule dans la feuille active du dernier classeur ouvert.
         public object Evaluate(string formule) { return Classeur.FeuilleActive(Ouverts.Last().Xl).Evaluate(formule).ToString(); }
+
+        /// <summary>
+        /// N'exécute pas de VBA : vérifie que le module et la procédure nommés (« 'Classeur'!Module.Procedure »)
+        /// existent dans un classeur ouvert, puis rend la forme de succès du lanceur d'Office, Array(0, "", "", Empty).
+        /// </summary>
+        public object Run(string macro, params object[] arguments)
+        {
+            Match m = Regex.Match(macro, @"^(?:'?(?<classeur>[^'!]+)'?!)?(?:(?<module>\w+)\.)?(?<nom>\w+)$");
+            foreach (Classeur c in Ouverts)
+            {
+                if (m.Groups["classeur"].Success && !string.Equals(c.Name, m.Groups["classeur"].Value, StringComparison.OrdinalIgnoreCase)) continue;
+                foreach (Composant composant in c.VBProject.VBComponents)
+                    if ((!m.Groups["module"].Success || string.Equals(composant.Name, m.Groups["module"].Value, StringComparison.OrdinalIgnoreCase)) && composant.CodeModule.Declaration(m.Groups["nom"].Value) > 0)
+                        return new object[] { 0, "", "", null };
+            }
+            throw new COMException("Impossible d'exécuter la macro « " + macro + " ». Il est possible que la macro ne soit pas disponible dans ce classeur.", unchecked((int)0x800A03EC));
+        }
+
+        public void Quit() { foreach (Classeur c in Ouverts.ToList()) c.Close(false); }
     }
 
     public class Classeurs
@@ -40,7 +64,7 @@ namespace ExcelSimule
 
         public Classeur Open(string fichier, int majLiens, bool lectureSeule)
         {
-            Classeur c = new Classeur(application, new XLWorkbook(fichier));
+            Classeur c = new Classeur(application, new XLWorkbook(fichier), Path.GetFileName(fichier));
             application.Ouverts.Add(c);
             return c;
         }
@@ -51,19 +75,30 @@ namespace ExcelSimule
         readonly ApplicationExcel application;
         internal readonly XLWorkbook Xl;
 
-        internal Classeur(ApplicationExcel application, XLWorkbook xl)
+        internal Classeur(ApplicationExcel application, XLWorkbook xl, string nom)
         {
             this.application = application;
             Xl = xl;
+            Name = nom;
+            VBProject = new ProjetVba();
             Worksheets = new Feuilles(xl.Worksheets.Select(f => new Feuille(f)).ToList());
         }
 
         public bool ForceFullCalculation { get; set; }
+        public string Name { get; private set; }
+        // Le projet VBA du fichier n'est pas lu : il part vide, et n'est pas écrit.
+        public ProjetVba VBProject { get; private set; }
         public Feuilles Worksheets { get; private set; }
 
         public CachesTcd PivotCaches() { return new CachesTcd(Xl); }
 
         public void Save() { Xl.Save(); }
+
+        public void SaveAs(string chemin, int format)
+        {
+            Xl.SaveAs(chemin);
+            Name = Path.GetFileName(chemin);
+        }
 
         public void Close(bool enregistrer)
         {

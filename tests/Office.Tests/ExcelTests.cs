@@ -9,7 +9,7 @@ namespace Office.Tests
     public class ExcelTests : IDisposable
     {
         readonly string dossier = Path.Combine(Path.GetTempPath(), "office-" + Guid.NewGuid().ToString("N"));
-        readonly string source;
+        readonly string source, travail;
         readonly byte[] octetsSource;
 
         public ExcelTests()
@@ -17,6 +17,7 @@ namespace Office.Tests
             ExcelSimule.Programme.Enregistrer();
             Directory.CreateDirectory(dossier);
             source = Path.Combine(dossier, "ventes.xlsx");
+            travail = Path.Combine(dossier, "travail");
             using (var classeur = new XLWorkbook())
             {
                 var ventes = classeur.AddWorksheet("Ventes");
@@ -97,6 +98,49 @@ namespace Office.Tests
             Assert.Equal(1, Appel.Lancer(new { op = "excel_graphique", source, sortie = Sortie("b.xlsx"), feuille = "Inconnue", portee = "A1:C3", type = "lignes" }, out reponse));
             Assert.False(File.Exists(Sortie("b.xlsx")));
             Assert.Equal(octetsSource, File.ReadAllBytes(source));
+        }
+
+        object Requete(string macro, string module, string sortie, params object[] arguments)
+        {
+            return new { op = "excel_macro", source, sortie = Sortie(sortie), macro, module, arguments, travail };
+        }
+
+        [Fact]
+        public void MacroImporteLeModuleEtEnregistreLaCopieXlsm()
+        {
+            const string module = "Attribute VB_Name = \"Calculs\"\r\nOption Explicit\r\n\r\nPublic Sub Ajouter(ByVal a As Double, ByVal b As Double)\r\n    Range(\"D1\").Value = a + b\r\nEnd Sub\r\n";
+            var r = Resultat(Requete("Calculs.Ajouter", module, "macro.xlsm", 2, 3));
+            Assert.Equal("Calculs.Ajouter", r["macro"]);
+            Assert.Equal("Sub", r["genre"]);
+            Assert.Equal(2, r["arguments"]);
+            Assert.Equal("Calculs", r["moduleImporte"]);
+            Assert.StartsWith("Option Explicit\r\n\r\nPublic Sub Ajouter(", (string)r["codeModule"]);
+            Assert.True(File.Exists(Sortie("macro.xlsm")));
+            Assert.Empty(Directory.GetFiles(travail));
+        }
+
+        [Fact]
+        public void MacroRefuseSansLaisserDeCopie()
+        {
+            const string module = "Attribute VB_Name = \"Regles\"\r\nPrivate Sub Cachee()\r\nEnd Sub\r\nPublic Sub Souple(a, Optional b)\r\nEnd Sub\r\nPublic Function Liste(a, ParamArray reste())\r\nEnd Function\r\n";
+            var cas = new Dictionary<string, object>
+            {
+                { "« Cachee » est privée : seules les macros publiques s'exécutent", Requete("Regles.Cachee", module, "m.xlsm") },
+                { "« Souple » attend 1 à 2 argument(s), 3 fourni(s)", Requete("Souple", module, "m.xlsm", 1, "deux", true) },
+                { "« Liste » attend 1 à n argument(s), 0 fourni(s)", Requete("Regles.Liste", module, "m.xlsm") },
+                { "Nom de macro invalide : « Macro » ou « Module.Macro »", Requete("Regles.Souple.X", module, "m.xlsm") },
+                { "La sortie doit être un nouveau classeur .xlsm", Requete("Regles.Souple", module, "m.xlsx") },
+                { "Seul un module standard (.bas) est pris en charge, pas un module de classe ni un formulaire", Requete("Classe.Faire", "VERSION 1.0 CLASS\r\nAttribute VB_Name = \"Classe\"\r\n", "m.xlsm") },
+                { "Macro « Regles.Inconnue » introuvable dans le classeur", Requete("Regles.Inconnue", module, "m.xlsm") },
+            };
+            foreach (var c in cas)
+            {
+                Dictionary<string, object> reponse;
+                Assert.Equal(1, Appel.Lancer(c.Value, out reponse));
+                Assert.Equal(c.Key, reponse["error"]);
+                Assert.False(File.Exists(Sortie("m.xlsm")) || File.Exists(Sortie("m.xlsx")));
+                Assert.Empty(Directory.Exists(travail) ? Directory.GetFiles(travail) : new string[0]);
+            }
         }
     }
 }
