@@ -187,11 +187,11 @@ internal static partial class Office {
 
   // Vrai quand le serveur d'automatisation a disparu ou ne répond plus (Excel bloqué puis arrêté).
   static bool IsTimeout(Exception ex) {
-    while (ex.InnerException != null) ex = ex.InnerException;
-    COMException com = ex as COMException;
-    if (com == null) return false;
-    uint code = (uint)com.ErrorCode;
-    return code == 0x80010108 || code == 0x800706BA || code == 0x800706BE; // RPC_E_DISCONNECTED, RPC_S_SERVER_UNAVAILABLE, RPC_S_CALL_FAILED
+    for (; ex != null; ex = ex.InnerException) {
+      uint code = ex is COMException ? (uint)((COMException)ex).ErrorCode : 0;
+      if (code == 0x80010108 || code == 0x800706BA || code == 0x800706BE) return true; // RPC_E_DISCONNECTED, RPC_S_SERVER_UNAVAILABLE, RPC_S_CALL_FAILED
+    }
+    return false;
   }
 
   // Liste des champs donnée dans la requête, ou null quand elle est vide.

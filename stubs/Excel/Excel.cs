@@ -43,7 +43,7 @@ namespace ExcelSimule
         public object Run(string macro, params object[] arguments)
         {
             Match m = Regex.Match(macro, @"^(?:'?(?<classeur>[^'!]+)'?!)?(?:(?<module>\w+)\.)?(?<nom>\w+)$");
-            foreach (Classeur c in Ouverts)
+            foreach (Classeur c in m.Success ? Ouverts : new List<Classeur>())
             {
                 if (m.Groups["classeur"].Success && !string.Equals(c.Name, m.Groups["classeur"].Value, StringComparison.OrdinalIgnoreCase)) continue;
                 foreach (Composant composant in c.VBProject.VBComponents)
