@@ -52,8 +52,9 @@ namespace System.Data.OleDb
                 t.Columns.Add("ORDINAL_POSITION", typeof(long));
                 Remplir(t, "SELECT name, type, \"notnull\" = 0 AND pk = 0, cid + 1 FROM pragma_table_info($r)", restrictions[2], l =>
                 {
-                    OleDbType genre = TypeDeclare(l.GetString(1));
-                    Match longueur = Regex.Match(l.GetString(1), @"\(\s*(\d+)");
+                    string declare = l.GetString(1);
+                    OleDbType genre = TypeDeclare(declare);
+                    Match longueur = Regex.Match(declare, @"\(\s*(\d+)");
                     return new object[] { l.GetString(0), (int)genre, l.GetBoolean(2), genre == OleDbType.WChar && longueur.Success ? (object)long.Parse(longueur.Groups[1].Value) : DBNull.Value, l.GetInt64(3) };
                 });
             }

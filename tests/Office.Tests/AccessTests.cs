@@ -30,17 +30,10 @@ namespace Office.Tests
 
         public void Dispose() { File.Delete(base_); }
 
-        static Dictionary<string, object> Resultat(object requete)
-        {
-            Dictionary<string, object> reponse;
-            Assert.Equal(0, Appel.Lancer(requete, out reponse));
-            return (Dictionary<string, object>)reponse["result"];
-        }
-
         [Fact]
         public void SchemaListeTablesChampsClesRelationsEtRequetes()
         {
-            var r = Resultat(new { op = "access_schema", source = base_ });
+            var r = Appel.Resultat(new { op = "access_schema", source = base_ });
             var tables = (object[])r["tables"];
             Assert.Equal(2, tables.Length);
             var clients = (Dictionary<string, object>)tables[0];
@@ -64,7 +57,7 @@ namespace Office.Tests
         [Fact]
         public void SelectTronqueALaLimite()
         {
-            var r = Resultat(new { op = "access_select", source = base_, sql = "SELECT id, nom FROM clients ORDER BY id;", limite = 2 });
+            var r = Appel.Resultat(new { op = "access_select", source = base_, sql = "SELECT id, nom FROM clients ORDER BY id;", limite = 2 });
             Assert.Equal(new object[] { "id", "nom" }, r["colonnes"]);
             var lignes = (object[])r["lignes"];
             Assert.Equal(2, lignes.Length);
@@ -86,9 +79,7 @@ namespace Office.Tests
             };
             foreach (var c in cas)
             {
-                Dictionary<string, object> reponse;
-                Assert.Equal(1, Appel.Lancer(c.Value, out reponse));
-                Assert.Equal(c.Key, reponse["error"]);
+                Assert.Equal(c.Key, Appel.Erreur(c.Value));
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Web.Script.Serialization;
+using Xunit;
 
 namespace Office.Tests
 {
@@ -21,7 +22,7 @@ namespace Office.Tests
         [DllImport("libc")] static extern int dup2(int source, int cible);
         [DllImport("libc")] static extern int close(int fd);
 
-        public static int Lancer(object requete, out Dictionary<string, object> reponse)
+        static int Lancer(object requete, out Dictionary<string, object> reponse)
         {
             var json = new JavaScriptSerializer();
             string argument = Convert.ToBase64String(Encoding.UTF8.GetBytes(json.Serialize(requete)));
@@ -45,6 +46,27 @@ namespace Office.Tests
             reponse = (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(fichier, Encoding.UTF8).TrimStart('\uFEFF'));
             File.Delete(fichier);
             return code;
+        }
+
+        /// <summary>Réponse ok, code 0 : rend le résultat.</summary>
+        public static Dictionary<string, object> Resultat(object requete)
+        {
+            Dictionary<string, object> reponse;
+            int code = Lancer(requete, out reponse);
+            object erreur;
+            reponse.TryGetValue("error", out erreur);
+            Assert.Null(erreur);
+            Assert.Equal(0, code);
+            return (Dictionary<string, object>)reponse["result"];
+        }
+
+        /// <summary>Réponse ok:false, code 1 : rend le message d'erreur.</summary>
+        public static string Erreur(object requete)
+        {
+            Dictionary<string, object> reponse;
+            Assert.Equal(1, Lancer(requete, out reponse));
+            Assert.Equal(false, reponse["ok"]);
+            return (string)reponse["error"];
         }
     }
 }

@@ -39,14 +39,9 @@ namespace Office.Tests
 
         Dictionary<string, object> Resultat(object requete)
         {
-            Dictionary<string, object> reponse;
-            int code = Appel.Lancer(requete, out reponse);
-            object erreur;
-            reponse.TryGetValue("error", out erreur);
-            Assert.Null(erreur);
-            Assert.Equal(0, code);
+            var resultat = Appel.Resultat(requete);
             Assert.Equal(octetsSource, File.ReadAllBytes(source));
-            return (Dictionary<string, object>)reponse["result"];
+            return resultat;
         }
 
         [Fact]
@@ -86,16 +81,13 @@ namespace Office.Tests
         [Fact]
         public void ErreursSansToucherNiLaSourceNiUneCopieExistante()
         {
-            Dictionary<string, object> reponse;
-            Assert.Equal(1, Appel.Lancer(new { op = "excel_recalculer", source = Sortie("absent.xlsx"), sortie = Sortie("a.xlsx") }, out reponse));
-            Assert.Equal("Classeur source introuvable", reponse["error"]);
+            Assert.Equal("Classeur source introuvable", Appel.Erreur(new { op = "excel_recalculer", source = Sortie("absent.xlsx"), sortie = Sortie("a.xlsx") }));
 
             File.WriteAllText(Sortie("existe.xlsx"), "déjà là");
-            Assert.Equal(1, Appel.Lancer(new { op = "excel_recalculer", source, sortie = Sortie("existe.xlsx") }, out reponse));
-            Assert.Equal("La copie de sortie existe déjà : rien n'est écrasé", reponse["error"]);
+            Assert.Equal("La copie de sortie existe déjà : rien n'est écrasé", Appel.Erreur(new { op = "excel_recalculer", source, sortie = Sortie("existe.xlsx") }));
             Assert.Equal("déjà là", File.ReadAllText(Sortie("existe.xlsx")));
 
-            Assert.Equal(1, Appel.Lancer(new { op = "excel_graphique", source, sortie = Sortie("b.xlsx"), feuille = "Inconnue", portee = "A1:C3", type = "lignes" }, out reponse));
+            Assert.Equal("L'indice n'appartient pas à la sélection.", Appel.Erreur(new { op = "excel_graphique", source, sortie = Sortie("b.xlsx"), feuille = "Inconnue", portee = "A1:C3", type = "lignes" }));
             Assert.False(File.Exists(Sortie("b.xlsx")));
             Assert.Equal(octetsSource, File.ReadAllBytes(source));
         }
@@ -135,9 +127,7 @@ namespace Office.Tests
             };
             foreach (var c in cas)
             {
-                Dictionary<string, object> reponse;
-                Assert.Equal(1, Appel.Lancer(c.Value, out reponse));
-                Assert.Equal(c.Key, reponse["error"]);
+                Assert.Equal(c.Key, Appel.Erreur(c.Value));
                 Assert.False(File.Exists(Sortie("m.xlsm")) || File.Exists(Sortie("m.xlsx")));
                 Assert.Empty(Directory.Exists(travail) ? Directory.GetFiles(travail) : new string[0]);
             }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Xunit;
 
 namespace Office.Tests
@@ -8,13 +7,8 @@ namespace Office.Tests
         [Fact]
         public void OperationInconnueOuAbsenteRepondUneErreur()
         {
-            Dictionary<string, object> reponse;
-            Assert.Equal(1, Appel.Lancer(new { op = "word_ouvrir" }, out reponse));
-            Assert.Equal(false, reponse["ok"]);
-            Assert.Equal("Opération Office inconnue", reponse["error"]);
-
-            Assert.Equal(1, Appel.Lancer(new { source = "base.accdb" }, out reponse));
-            Assert.Equal("op requis", reponse["error"]);
+            Assert.Equal("Opération Office inconnue", Appel.Erreur(new { op = "word_ouvrir" }));
+            Assert.Equal("op requis", Appel.Erreur(new { source = "base.accdb" }));
         }
     }
 }
