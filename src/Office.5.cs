@@ -93,7 +93,7 @@ internal static partial class Office {
         k++;
       }
       string d = t.ToString();
-      Match m = Regex.Match(d, @"^\s*((?:Public|Private|Friend|Static)\s+)*(Sub|Function)\s+" + nom + @"\s*\(([^)]*)\)", RegexOptions.IgnoreCase);
+      Match m = Regex.Match(d, @"^\s*((?:(?:Public|Private|Friend|Static)\s+)*)(Sub|Function)\s+" + nom + @"\s*\(([^)]*)\)", RegexOptions.IgnoreCase);
       if (!m.Success) throw new Exception("« " + nom + " » n'est ni une Sub ni une Function");
       if (Regex.IsMatch(m.Groups[1].Value, @"\bPrivate\b", RegexOptions.IgnoreCase)) throw new Exception("« " + nom + " » est privée : seules les macros publiques s'exécutent");
       int min = 0, max = 0; bool coupeOreilles = false;

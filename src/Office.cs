@@ -123,7 +123,7 @@ internal static partial class Office {
               revus++;
             }
           }
-          resultat = new Dictionary<string, object> { { "classeur", Path.GetFileName(sortie) }, { "cellules", classeur.Worksheets.Count }, { "revues", revus }, { "ignorees", ignores }, { "mode", "recalcul forcé des formules dans une copie" } };
+          resultat = new Dictionary<string, object> { { "classeur", Path.GetFileName(sortie) }, { "cellules", cellules.Count }, { "revues", revus }, { "ignorees", ignores }, { "mode", "recalcul forcé des formules dans une copie" } };
         } else if (op == "excel_graphique") {
           string feuille = Texte(a, "feuille"), portee = Texte(a, "portee"), genre = Texte(a, "type"), titre = TexteOu(a, "titre", "");
           dynamic ou = classeur.Worksheets[feuille];
@@ -167,7 +167,7 @@ internal static partial class Office {
     bool fini = fil.Join(TimeSpan.FromSeconds(delai));
     Arreter(pid, fini ? 15000 : 0);
     if (!fini || erreur != null) {
-      try { File.Delete(sortie); } catch { }
+      Retirer(sortie);
       if (!fini) throw new Exception("Excel n'a pas terminé en " + delai + " s : opération annulée, copie retirée, source intacte");
       throw erreur;
     }

@@ -51,8 +51,9 @@ namespace Office.Tests
             Assert.Equal(13, r["revues"]); // A1:C4 de Ventes et A1 de Synthese
             Assert.True(File.Exists(Sortie("tout.xlsx")));
 
-            r = Resultat(new { op = "excel_recalculer", source, sortie = Sortie("deux.xlsx"), cellules = new[] { "Ventes!C4", "Synthese!A1" } });
-            Assert.Equal(2, r["revues"]);
+            r = Resultat(new { op = "excel_recalculer", source, sortie = Sortie("deux.xlsx"), cellules = new[] { "Ventes!C4", "Synthese!A1", "Ventes!C2" } });
+            Assert.Equal(3, r["cellules"]);
+            Assert.Equal(3, r["revues"]);
             Assert.True(File.Exists(Sortie("deux.xlsx")));
         }
 
@@ -114,10 +115,11 @@ namespace Office.Tests
         [Fact]
         public void MacroRefuseSansLaisserDeCopie()
         {
-            const string module = "Attribute VB_Name = \"Regles\"\r\nPrivate Sub Cachee()\r\nEnd Sub\r\nPublic Sub Souple(a, Optional b)\r\nEnd Sub\r\nPublic Function Liste(a, ParamArray reste())\r\nEnd Function\r\n";
+            const string module = "Attribute VB_Name = \"Regles\"\r\nPrivate Sub Cachee()\r\nEnd Sub\r\nPrivate Static Sub Fermee()\r\nEnd Sub\r\nPublic Sub Souple(a, Optional b)\r\nEnd Sub\r\nPublic Function Liste(a, ParamArray reste())\r\nEnd Function\r\n";
             var cas = new Dictionary<string, object>
             {
                 { "« Cachee » est privée : seules les macros publiques s'exécutent", Requete("Regles.Cachee", module, "m.xlsm") },
+                { "« Fermee » est privée : seules les macros publiques s'exécutent", Requete("Regles.Fermee", module, "m.xlsm") },
                 { "« Souple » attend 1 à 2 argument(s), 3 fourni(s)", Requete("Souple", module, "m.xlsm", 1, "deux", true) },
                 { "« Liste » attend 1 à n argument(s), 0 fourni(s)", Requete("Regles.Liste", module, "m.xlsm") },
                 { "Nom de macro invalide : « Macro » ou « Module.Macro »", Requete("Regles.Souple.X", module, "m.xlsm") },
