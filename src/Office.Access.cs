@@ -53,13 +53,13 @@ internal static partial class Office
    return new Dictionary<string,object>{{"colonnes",cols},{"lignes",rows},{"tronque",tronque},{"verified",true}};}}}}
     private static readonly JavaScriptSerializer Json=new JavaScriptSerializer(){MaxJsonLength=8388608};
     private static readonly Regex NomVba=new Regex("^[A-Za-z][A-Za-z0-9_]{0,63}$");
-    private sealed partial class c{
+    private sealed partial class ExecutionExcel{
  public string sortie;
  public object resultat;
  public Exception erreur;
  public int pid;
  public string op;
  public Dictionary<string,object> a;
- public c(){}
+ public ExecutionExcel(){}
 }
 }

@@ -6,18 +6,18 @@ using System.Web.Script.Serialization;
 
 internal static partial class Office
 {
-  private sealed partial class c
+  private sealed partial class ExecutionExcel
   {
-    public void ar()
+    public void Executer()
     {
       dynamic excel = null;
       dynamic classeur = null;
       try
       {
         excel = Activator.CreateInstance(Type.GetTypeFromProgID("Excel.Application"));
-        uint num;
-        Office.GetWindowThreadProcessId((IntPtr)(int) excel.Hwnd, out num);
-        pid = (int) num;
+        uint idProcessus;
+        Office.GetWindowThreadProcessId((IntPtr)(int) excel.Hwnd, out idProcessus);
+        pid = (int) idProcessus;
         excel.Visible = false;
         excel.DisplayAlerts = false;
         excel.ScreenUpdating = false;
@@ -39,16 +39,15 @@ internal static partial class Office
         }
         classeur.Save();
       }
-      catch (Exception erreur2)
+      catch (Exception e)
       {
-        erreur = erreur2;
+        erreur = e;
       }
       finally
       {
         try
         {
-          bool flag2 = classeur != null;
-          if (flag2)
+          if (classeur != null)
           {
             classeur.Close(false);
           }
@@ -58,8 +57,7 @@ internal static partial class Office
         }
         try
         {
-          bool flag3 = excel != null;
-          if (flag3)
+          if (excel != null)
           {
             excel.Quit();
           }
@@ -69,8 +67,7 @@ internal static partial class Office
         }
         try
         {
-          bool flag4 = classeur != null;
-          if (flag4)
+          if (classeur != null)
           {
             Marshal.FinalReleaseComObject(classeur);
           }
@@ -80,8 +77,7 @@ internal static partial class Office
         }
         try
         {
-          bool flag5 = excel != null;
-          if (flag5)
+          if (excel != null)
           {
             Marshal.FinalReleaseComObject(excel);
           }
