@@ -23,7 +23,7 @@ internal static partial class Office
         excel.ScreenUpdating = false;
         excel.EnableEvents = false;
         excel.AskToUpdateLinks = false;
-        excel.AutomationSecurity = 3;
+        excel.AutomationSecurity = BarriereSurete();
         classeur = excel.Workbooks.Open(sortie, 0, false);
         if (op == "excel_recalculer")
         {

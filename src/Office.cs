@@ -85,12 +85,12 @@ internal static partial class Office {
         excel = Activator.CreateInstance(type);
         excel.Visible = false;
         excel.DisplayAlerts = false;
-        excel.AutomationSecurity = 3;
+        excel.AutomationSecurity = BarriereSurete();
         uint lp; GetWindowThreadProcessId(new IntPtr((long)excel.Hwnd), out lp); pid = (int)lp;
-        if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté (MsoAutomationSecurityForceDisable) : aucune macro du classeur n'a été exécutée.");
+        if (Differe(excel, "AutomationSecurity", BarriereSurete())) throw new Exception("Excel a refusé la barrière de sûreté (MsoAutomationSecurityForceDisable) : aucune macro du classeur n'a été exécutée.");
         classeur = excel.Workbooks.Open(Path.GetFullPath(sortie), 0, false);
         if (classeur == null) throw new Exception("Classeur refusé : ouverture explicite impossible.");
-        if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté après l'ouverture : aucune macro du classeur n'a été exécutée.");
+        if (Differe(excel, "AutomationSecurity", BarriereSurete())) throw new Exception("Excel a refusé la barrière de sûreté après l'ouverture : aucune macro du classeur n'a été exécutée.");
         if (op == "excel_recalculer") {
           excel.Calculation = -4135;
           classeur.ForceFullCalculation = true;
@@ -103,8 +103,8 @@ internal static partial class Office {
               try { zone = feuille.UsedRange; } catch { zone = null; }
               if (zone == null) continue;
               foreach (dynamic c in zone) {
-                Legacy(excel, "AutomationSecurity", ms3());
-                if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté pendant la lecture des cellules.");
+                Differe(excel, "AutomationSecurity", BarriereSurete());
+                if (Differe(excel, "AutomationSecurity", BarriereSurete())) throw new Exception("Excel a refusé la barrière de sûreté pendant la lecture des cellules.");
                 revus++;
                 try { c.NumberFormat = c.NumberFormat; }
                 catch (Exception ex) {
@@ -112,14 +112,14 @@ internal static partial class Office {
                   ignores++;
                   continue;
                 }
-                if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté pendant la lecture des cellules.");
+                if (Differe(excel, "AutomationSecurity", BarriereSurete())) throw new Exception("Excel a refusé la barrière de sûreté pendant la lecture des cellules.");
               }
             }
           } else {
             foreach (string r in cellules) {
               excel.Evaluate("IFERROR(" + r + ",\"\")");
-              Legacy(excel, "AutomationSecurity", ms3());
-              if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté pendant le recalcul des cellules.");
+              Differe(excel, "AutomationSecurity", BarriereSurete());
+              if (Differe(excel, "AutomationSecurity", BarriereSurete())) throw new Exception("Excel a refusé la barrière de sûreté pendant le recalcul des cellules.");
               revus++;
             }
           }
@@ -139,11 +139,11 @@ internal static partial class Office {
         } else {
           string feuille = Texte(a, "feuille"), cible = Texte(a, "cible"), donnees = Texte(a, "donnees"), ligne = TexteOu(a, "ligne", ""), colonne = TexteOu(a, "colonne", ""), valeur = TexteOu(a, "valeur", ""), fonction = TexteOu(a, "fonction", "");
           dynamic ou = classeur.Worksheets[feuille];
-          Legacy(excel, "AutomationSecurity", ms3());
-          if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté pendant la création du TCD : aucune macro du classeur n'a été exécutée.");
+          Differe(excel, "AutomationSecurity", BarriereSurete());
+          if (Differe(excel, "AutomationSecurity", BarriereSurete())) throw new Exception("Excel a refusé la barrière de sûreté pendant la création du TCD : aucune macro du classeur n'a été exécutée.");
           dynamic surLigne = LigneOu(excel, ou, ligne), surColonne = LigneOu(excel, ou, colonne), surValeur = LigneOu(excel, ou, valeur), cache = null, tableau = null, champ = null;
-          Legacy(excel, "AutomationSecurity", ms3());
-          if (Legacy(excel, "AutomationSecurity", ms3())) throw new Exception("Excel a refusé la barrière de sûreté pendant la création du TCD : aucune macro du classeur n'a été exécutée.");
+          Differe(excel, "AutomationSecurity", BarriereSurete());
+          if (Differe(excel, "AutomationSecurity", BarriereSurete())) throw new Exception("Excel a refusé la barrière de sûreté pendant la création du TCD : aucune macro du classeur n'a été exécutée.");
           if (donnees.Contains("!") || donnees.Contains("[")) {
             try { cache = classeur.PivotCaches().Create(1, donnees, Type.Missing); }
             catch { cache = classeur.PivotCaches().Create(1, donnees); }
@@ -177,10 +177,10 @@ internal static partial class Office {
   static Predicate<string> l;
 
   // msoAutomationSecurityForceDisable : aucune macro du classeur ne s'exécute.
-  static int ms3() { return 3; }
+  static int BarriereSurete() { return 3; }
 
   // Vrai quand la propriété de l'objet d'automatisation ne tient pas la valeur attendue (barrière refusée).
-  static bool Legacy(object objet, string propriete, int attendu) {
+  static bool Differe(object objet, string propriete, int attendu) {
     object valeur = objet.GetType().InvokeMember(propriete, System.Reflection.BindingFlags.GetProperty, null, objet, null);
     return Convert.ToInt32(valeur) != attendu;
   }
