@@ -34,8 +34,8 @@ dynamic neuf = vbp.VBComponents.Add(1); neuf.Name = nomModule;
 if (codeModule.Trim().Length > 0) neuf.CodeModule.AddFromString(codeModule);
  }
 Dictionary<string, object> choix = Office.Procedure(vbp, (parties.Length==2?parties[0]:null), parties[parties.Length-1], arguments.Count);
-string suffixeLancement = "myideLanceur" + Guid.NewGuid().ToString("N").Substring(0,6); dynamic modLanceur = vbp.VBComponents.Add(1); modLanceur.Name = suffixeLancement; modLanceur.CodeModule.AddFromString(CodeLanceur(choix, arguments.Count)); string lignePresse="'" + (string)bk.Name + "'!" + suffixeLancement + ".MyideLancer";
-List<object> args = new List<object>(); args.Add(lignePresse); args.AddRange(arguments);
+string nomLanceur = "myideLanceur" + Guid.NewGuid().ToString("N").Substring(0,6); dynamic modLanceur = vbp.VBComponents.Add(1); modLanceur.Name = nomLanceur; modLanceur.CodeModule.AddFromString(CodeLanceur(choix, arguments.Count)); string appelLanceur="'" + (string)bk.Name + "'!" + nomLanceur + ".MyideLancer";
+List<object> args = new List<object>(); args.Add(appelLanceur); args.AddRange(arguments);
  Stopwatch minuterie = Stopwatch.StartNew();
  object rep = ((object)app).GetType().InvokeMember("Run", System.Reflection.BindingFlags.InvokeMethod, null, app, args.ToArray());
  minuterie.Stop();

@@ -13,49 +13,45 @@ internal static partial class Office {
   [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
   private static extern uint ProcessusFenetre(IntPtr fenetre, out int processus);
   private static object Macro(Dictionary<string, object> a) {
-    string f = Texte(a, "source"), saisie = Texte(a, "sortie"), n = Texte(a, "macro"), t = TexteOu(a, "module", "");
-    if (!File.Exists(f)) throw new Exception("Classeur source introuvable");
-    if (!saisie.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase)) throw new Exception("La sortie doit être un nouveau classeur .xlsm");
-    if (string.Equals(Path.GetFullPath(f), Path.GetFullPath(saisie), StringComparison.OrdinalIgnoreCase)) throw new Exception("Une copie distincte est requise : la source n'est jamais modifiée");
-    if (File.Exists(saisie)) throw new Exception("La copie de sortie existe déjà : rien n'est écrasé");
-    string[] parties = n.Split('.');
+    string source = Texte(a, "source"), sortie = Texte(a, "sortie"), macro = Texte(a, "macro"), module = TexteOu(a, "module", "");
+    if (!File.Exists(source)) throw new Exception("Classeur source introuvable");
+    if (!sortie.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase)) throw new Exception("La sortie doit être un nouveau classeur .xlsm");
+    if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(sortie), StringComparison.OrdinalIgnoreCase)) throw new Exception("Une copie distincte est requise : la source n'est jamais modifiée");
+    if (File.Exists(sortie)) throw new Exception("La copie de sortie existe déjà : rien n'est écrasé");
+    string[] parties = macro.Split('.');
     if (parties.Length > 2 || !Array.TrueForAll(parties, p => NomVba.IsMatch(p))) throw new Exception("Nom de macro invalide : « Macro » ou « Module.Macro »");
     List<object> arguments = Arguments(a);
     string nomModule = null, codeModule = null;
-    if (t.Length > 0) {
-      if (Regex.IsMatch(t, @"^\s*VERSION\s+\d", RegexOptions.Multiline))
+    if (module.Length > 0) {
+      if (Regex.IsMatch(module, @"^\s*VERSION\s+\d", RegexOptions.Multiline))
         throw new Exception("Seul un module standard (.bas) est pris en charge, pas un module de classe ni un formulaire");
-      Match e = Regex.Match(t, @"^\s*Attribute\s+VB_Name\s*=\s*""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-      nomModule = e.Success ? e.Groups[1].Value : "myideMacro";
+      Match attribut = Regex.Match(module, @"^\s*Attribute\s+VB_Name\s*=\s*""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+      nomModule = attribut.Success ? attribut.Groups[1].Value : "myideMacro";
       if (nomModule.Length > 31 || !NomVba.IsMatch(nomModule)) throw new Exception("Nom de module invalide (Attribute VB_Name)");
-      codeModule = Regex.Replace(t.Replace("\r\n", "\n"), @"^\s*Attribute\s+VB_[A-Za-z]+\s*=.*\n?", "", RegexOptions.IgnoreCase | RegexOptions.Multiline).Replace("\n", "\r\n");
+      codeModule = Regex.Replace(module.Replace("\r\n", "\n"), @"^\s*Attribute\s+VB_[A-Za-z]+\s*=.*\n?", "", RegexOptions.IgnoreCase | RegexOptions.Multiline).Replace("\n", "\r\n");
     }
     int delai = Math.Max(20, Math.Min(180, Entier(a, "delai", 180)));
     string travail = TexteOu(a, "travail", Path.GetTempPath());
     Directory.CreateDirectory(travail);
-    travail = Path.Combine(travail, "myide-macro-" + Guid.NewGuid().ToString("N") + Path.GetExtension(f));
-    File.Copy(f, travail);
-    object resultat = null;
-    Exception erreur = null;
-    int pid = 0;
-    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(saisie)));
-    Execution execution = new Execution { sortie = Path.GetFullPath(saisie), parties = parties, arguments = arguments, nomModule = nomModule, codeModule = codeModule, travail = travail };
-    Thread t2 = new Thread(execution.Executer);
-    t2.IsBackground = true;
-    t2.SetApartmentState(ApartmentState.STA);
-    t2.Start();
-    bool termine = t2.Join(TimeSpan.FromSeconds(delai));
-    pid = execution.pid; erreur = execution.erreur; resultat = execution.resultat;
-    Arreter(pid, termine ? 15000 : 0);
-    if (!termine) t2.Join(5000);
+    travail = Path.Combine(travail, "myide-macro-" + Guid.NewGuid().ToString("N") + Path.GetExtension(source));
+    File.Copy(source, travail);
+    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sortie)));
+    Execution execution = new Execution { sortie = Path.GetFullPath(sortie), parties = parties, arguments = arguments, nomModule = nomModule, codeModule = codeModule, travail = travail };
+    Thread fil = new Thread(execution.Executer);
+    fil.IsBackground = true;
+    fil.SetApartmentState(ApartmentState.STA);
+    fil.Start();
+    bool termine = fil.Join(TimeSpan.FromSeconds(delai));
+    Arreter(execution.pid, termine ? 15000 : 0);
+    if (!termine) fil.Join(5000);
     Retirer(travail);
-    if (!termine || erreur != null || !File.Exists(saisie)) {
-      Retirer(saisie);
+    if (!termine || execution.erreur != null || !File.Exists(sortie)) {
+      Retirer(sortie);
       if (!termine) throw new Exception("La macro n'a pas terminé en " + delai + " s (boucle, MsgBox/InputBox en attente ou erreur de compilation VBA) : Excel arrêté, copie retirée, source intacte");
-      if (erreur != null) throw erreur;
+      if (execution.erreur != null) throw execution.erreur;
       throw new Exception("Excel n'a pas enregistré la copie .xlsm");
     }
-    return resultat;
+    return execution.resultat;
   }
   private static void Retirer(string chemin) {
     for (int i = 0; i < 10 && File.Exists(chemin); i++) {
@@ -63,18 +59,18 @@ internal static partial class Office {
     }
   }
   private static List<object> Arguments(Dictionary<string, object> a) {
-    List<object> f = new List<object>();
+    List<object> valeurs = new List<object>();
     object bruts;
-    if (!a.TryGetValue("arguments", out bruts) || bruts == null) return f;
+    if (!a.TryGetValue("arguments", out bruts) || bruts == null) return valeurs;
     if (!(bruts is System.Collections.IEnumerable) || bruts is string) throw new Exception("arguments : liste attendue");
     foreach (object v in (System.Collections.IEnumerable)bruts) {
-      if (f.Count >= 10) throw new Exception("10 arguments au plus");
-      if (v is string) { if (((string)v).Length > 2000) throw new Exception("Argument texte trop long (2000 caractères)"); f.Add(v); }
-      else if (v is bool || v is int || v is long) f.Add(v);
-      else if (v is decimal) f.Add(Convert.ToDouble(v));
+      if (valeurs.Count >= 10) throw new Exception("10 arguments au plus");
+      if (v is string) { if (((string)v).Length > 2000) throw new Exception("Argument texte trop long (2000 caractères)"); valeurs.Add(v); }
+      else if (v is bool || v is int || v is long) valeurs.Add(v);
+      else if (v is decimal) valeurs.Add(Convert.ToDouble(v));
       else throw new Exception("Arguments acceptés : texte, nombre ou booléen");
     }
-    return f;
+    return valeurs;
   }
   private static Dictionary<string, object> Procedure(dynamic projet, string nomModule, string nom, int nbArguments) {
     foreach (dynamic composant in projet.VBComponents) {
@@ -84,28 +80,27 @@ internal static partial class Office {
       dynamic bloc = composant.CodeModule;
       int ligne;
       try { ligne = Convert.ToInt32(bloc.ProcBodyLine(nom, 0)); } catch { continue; }
-      StringBuilder t = new StringBuilder();
+      StringBuilder declaration = new StringBuilder();
       int k = 0;
       while (k < 25 && ligne + k <= Convert.ToInt32(bloc.CountOfLines)) {
         string l = (string)bloc.Lines(ligne + k, 1);
-        t.Append(l.TrimEnd().TrimEnd('_')).Append(' ');
+        declaration.Append(l.TrimEnd().TrimEnd('_')).Append(' ');
         if (!l.TrimEnd().EndsWith(" _")) break;
         k++;
       }
-      string d = t.ToString();
-      Match m = Regex.Match(d, @"^\s*((?:(?:Public|Private|Friend|Static)\s+)*)(Sub|Function)\s+" + nom + @"\s*\(([^)]*)\)", RegexOptions.IgnoreCase);
+      Match m = Regex.Match(declaration.ToString(), @"^\s*((?:(?:Public|Private|Friend|Static)\s+)*)(Sub|Function)\s+" + nom + @"\s*\(([^)]*)\)", RegexOptions.IgnoreCase);
       if (!m.Success) throw new Exception("« " + nom + " » n'est ni une Sub ni une Function");
       if (Regex.IsMatch(m.Groups[1].Value, @"\bPrivate\b", RegexOptions.IgnoreCase)) throw new Exception("« " + nom + " » est privée : seules les macros publiques s'exécutent");
-      int min = 0, max = 0; bool coupeOreilles = false;
+      int min = 0, max = 0; bool avecParamArray = false;
       foreach (string brut in m.Groups[3].Value.Split(',')) {
         string p = brut.Trim();
         if (p.Length == 0) continue;
-        if (Regex.IsMatch(p, @"^ParamArray\b", RegexOptions.IgnoreCase)) { coupeOreilles = true; continue; }
+        if (Regex.IsMatch(p, @"^ParamArray\b", RegexOptions.IgnoreCase)) { avecParamArray = true; continue; }
         max++;
         if (!Regex.IsMatch(p, @"^Optional\b", RegexOptions.IgnoreCase)) min++;
       }
-      if (nbArguments < min || (!coupeOreilles && nbArguments > max))
-        throw new Exception("« " + nom + " » attend " + (min == max && !coupeOreilles ? min.ToString() : (min + " à " + (coupeOreilles ? "n" : max.ToString()))) + " argument(s), " + nbArguments + " fourni(s)");
+      if (nbArguments < min || (!avecParamArray && nbArguments > max))
+        throw new Exception("« " + nom + " » attend " + (min == max && !avecParamArray ? min.ToString() : (min + " à " + (avecParamArray ? "n" : max.ToString()))) + " argument(s), " + nbArguments + " fourni(s)");
       int total = Convert.ToInt32(bloc.CountOfLines);
       string corps = total > 0 ? (string)bloc.Lines(1, total) : "";
       if (corps.Length > 50000) corps = corps.Substring(0, 50000) + "\n…(tronqué)";
