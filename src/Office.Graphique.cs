@@ -39,7 +39,6 @@ internal static partial class Office
 
     private static int Fonction(string f)
     {
-        string a=(f??"").ToLowerInvariant();
-        switch(a){case "nombre":return -4112;case "moyenne":return -4106;case "max":return -4136;case "min":return -4139;default:return -4157;}
+        switch((f??"").ToLowerInvariant()){case "nombre":return -4112;case "moyenne":return -4106;case "max":return -4136;case "min":return -4139;default:return -4157;}
     }
 }

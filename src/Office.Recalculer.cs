@@ -30,8 +30,7 @@ static partial class Office
             // Comptage sur UsedRange (rapide).
             try
             {
-                int f1 = (int)f.UsedRange.SpecialCells(-4123).Count; // xlCellTypeFormulas
-                formules += f1;
+                formules += (int)f.UsedRange.SpecialCells(-4123).Count; // xlCellTypeFormulas
             }
             catch { }
             // Liste des références touchées par une erreur, capée à 10 pour ne pas gonfler la réponse.
@@ -49,11 +48,11 @@ static partial class Office
         }
         // Recalcul complet final.
         excel.CalculateFull();
-        var r0 = new Dictionary<string, object>();
-        r0["calcul"] = "Excel (recalcul complet)";
-        r0["feuilles"] = feuilles; r0["formules"] = formules; r0["erreurs"] = errs;
-        r0["exemplesErreurs"] = exemples; r0["tcdActualises"] = tcdOk; r0["tcdNonActualises"] = tcdKo;
-        r0["verified"] = true;
-        return r0;
+        var resultat = new Dictionary<string, object>();
+        resultat["calcul"] = "Excel (recalcul complet)";
+        resultat["feuilles"] = feuilles; resultat["formules"] = formules; resultat["erreurs"] = errs;
+        resultat["exemplesErreurs"] = exemples; resultat["tcdActualises"] = tcdOk; resultat["tcdNonActualises"] = tcdKo;
+        resultat["verified"] = true;
+        return resultat;
     }
 }
