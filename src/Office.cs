@@ -131,8 +131,7 @@ internal static partial class Office {
           try { obj = ou.Shapes.AddChart(2, portee); }
           catch { obj = ou.ChartObjects().Add(50, 50, 420, 240); }
           obj.Chart.ChartType = TypeGraphique(genre);
-          dynamic src = ou.Range(portee);
-          obj.Chart.SetSourceData(src);
+          obj.Chart.SetSourceData(ou.Range(portee));
           if (titre.Length > 0) { obj.Chart.HasTitle = true; obj.Chart.ChartTitle.Text = titre; }
           obj.Chart.HasAxis = true;
           resultat = new Dictionary<string, object> { { "classeur", Path.GetFileName(sortie) }, { "feuille", feuille }, { "portee", portee }, { "type", genre }, { "titre", titre }, { "graphiques", ou.Shapes.Count } };
